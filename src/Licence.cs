@@ -64,7 +64,7 @@ namespace CpuGuard
             // The same 5-minute tolerance applies to a clock turned back. Past that, or 7 days
             // after the last good answer, the cache is not trusted. Example: checked at noon on
             // day 0, this fails from noon on day 7.
-            if (now < s.CheckedLocal.AddMinutes(-5) || now - s.CheckedLocal >= OfflineGrace)
+            if (now.AddMinutes(5) < s.CheckedLocal || now - s.CheckedLocal >= OfflineGrace)
                 return LicenceState.Fail(LicenceStatus.Offline,
                     "CPU Guard could not check its licence for a few days. " +
                     "Connect to the internet, then try again.");

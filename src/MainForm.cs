@@ -277,7 +277,7 @@ namespace CpuGuard
                 };
                 // The same balloon area is used for licence and status tips, so licenceBalloon
                 // decides what a click does.
-                tray.BalloonTipClicked += delegate { if (licenceBalloon) Cloud.Open("https://licence.example/account/#buy"); else ShowFromTray(); };
+                tray.BalloonTipClicked += delegate { if (licenceBalloon) Cloud.Open("https://licences.example/account/#buy"); else ShowFromTray(); };
             }
 
             ResumeLayout(true);
