@@ -29,7 +29,7 @@ namespace CpuGuard.Tests
             try { Directory.Delete(dir, true); } catch { }
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -38,7 +38,7 @@ namespace CpuGuard.Tests
             return port;
         }
 
-        static void UseServer(int port)
+        internal static void UseServer(int port)
         {
             Environment.SetEnvironmentVariable("CPUGUARD_LICENCE_SERVER", "http://127.0.0.1:" + port);
         }

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -28,11 +26,7 @@ namespace CpuGuard.Tests
             string path = TempFile();
             // Never checked, so the saved answer no longer holds.
             new SavedLicence { Key = "CPUG-" + new string('0', 160), Plan = "trial" }.Save(path);
-            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
-            Environment.SetEnvironmentVariable("CPUGUARD_LICENCE_SERVER", "http://127.0.0.1:" + port);
+            LicenceTests.UseServer(LicenceTests.FreePort());
             try
             {
                 LicenceState state = Program.Gate(new Licence(path));
