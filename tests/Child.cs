@@ -14,7 +14,8 @@ namespace CpuGuard.Tests
     // "sleep" idles, "xterm" shows a window.
     internal sealed class Child : IDisposable
     {
-        static readonly string Dir = Path.Combine(Path.GetTempPath(), "cpuguard-tests-" + Process.GetCurrentProcess().Id);
+        // New for each run: in a PID namespace the pid, and so a folder named by it, comes again.
+        static readonly string Dir = Path.Combine(Path.GetTempPath(), "cpuguard-tests-" + Guid.NewGuid().ToString("N"));
 
         public readonly Process Process;
         public readonly string Name;
@@ -25,7 +26,7 @@ namespace CpuGuard.Tests
             Name = name;
             Directory.CreateDirectory(Dir);
             string copy = Path.Combine(Dir, name);
-            string script = "[ -e '" + copy + "' ] || cp \"$(command -v " + program + ")\" '" + copy + "'; exec '" + copy + "' " + args + " >/dev/null 2>&1";
+            string script = "[ -e '" + copy + "' ] || cp \"$(command -v " + program + ")\" '" + copy + "'; exec '" + copy + "' " + args + " </dev/null >/dev/null 2>&1";
             Process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + script.Replace("\"", "\\\"") + "\"") { UseShellExecute = false });
             // The shell replaces itself with the copy; wait until it has.
             for (int i = 0; i < 100 && !Running(); i++)

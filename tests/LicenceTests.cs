@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -43,9 +44,16 @@ namespace CpuGuard.Tests
             Environment.SetEnvironmentVariable("CPUGUARD_LICENCE_SERVER", "http://127.0.0.1:" + port);
         }
 
-        static T Field<T>(ActivationForm form, string name)
+        internal static T Field<T>(Form form, string name)
         {
-            return (T)typeof(ActivationForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            return (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        void StartStandIn()
+        {
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "licence_server.py");
+            standIn = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" 0") { UseShellExecute = false, RedirectStandardOutput = true });
+            UseServer(int.Parse(standIn.StandardOutput.ReadLine()));
         }
 
         // Pastes the key into ActivationForm, presses Activate and returns what the form then says.
@@ -81,13 +89,37 @@ namespace CpuGuard.Tests
         [Fact]
         public void StandInRefusesWithItsOwnWords()
         {
-            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "licence_server.py");
-            standIn = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" 0") { UseShellExecute = false, RedirectStandardOutput = true });
-            UseServer(int.Parse(standIn.StandardOutput.ReadLine()));
-
+            StartStandIn();
             Assert.Equal(LicenceStatus.NotFound, new Licence(SavedPath).Check(Unknown).Status);
             // Pasted over two lines, as copying from a page gives it.
             Assert.Equal(StandInWords, Answer(Unknown.Substring(0, 80) + "\r\n  " + Unknown.Substring(80)));
+        }
+
+        [Fact]
+        public void ARefusedSavedKeyStopsTheRunningWindowAndExitEndsIt()
+        {
+            StartStandIn();
+            new SavedLicence { Key = Unknown, Plan = "trial" }.Save(SavedPath);
+            string said = null;
+            // Presses Exit in the activation window once the first licence check opens it.
+            using (System.Windows.Forms.Timer press = new System.Windows.Forms.Timer { Interval = 100 })
+            using (MainForm form = WindowTests.Main("", new Licence(SavedPath)))
+            {
+                press.Tick += delegate
+                {
+                    ActivationForm shown = Application.OpenForms.OfType<ActivationForm>().FirstOrDefault();
+                    if (shown != null && said == null)
+                    {
+                        said = Field<Label>(shown, "message").Text;
+                        Field<Button>(shown, "cancel").PerformClick();
+                    }
+                };
+                press.Start();
+                form.Show();
+                WindowTests.Pump(delegate { return form.IsDisposed; });
+                Assert.Equal(StandInWords, said);
+                Assert.True(form.IsDisposed);
+            }
         }
 
         [Fact]

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 
 namespace CpuGuard.Tests
@@ -111,30 +109,11 @@ namespace CpuGuard.Tests
         [Fact]
         public void MainWindowListsAChildByName()
         {
-            string home = Path.Combine(Path.GetTempPath(), "pt-home-" + Guid.NewGuid());
-            Directory.CreateDirectory(home);
-            string oldHome = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable("HOME", home);
-            try
+            using (var c = new Child("yes", "pt-listed"))
+            using (var form = WindowTests.Main(""))
             {
-                using (var c = new Child("yes", "pt-listed"))
-                using (var form = new MainForm(Path.Combine(home, "CpuGuard.ini"), false, true, null))
-                {
-                    form.Show();
-                    // The spinning child is the busiest row once a tick has measured it.
-                    for (int i = 0; i < 100 && form.TestTopRow != c.Name; i++)
-                    {
-                        Application.DoEvents();
-                        Thread.Sleep(100);
-                    }
-                    Assert.Equal(c.Name, form.TestTopRow);
-                    Assert.True(form.TestRowCount > 1);
-                }
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("HOME", oldHome);
-                Directory.Delete(home, true);
+                WindowTests.ShowListing(form, c);
+                Assert.True(form.TestRowCount > 1);
             }
         }
     }

@@ -136,12 +136,14 @@ namespace CpuGuard.Tests
         {
             using (var c = new Child("xterm", "rt-window"))
             {
-                string window = Xdotool("search --sync --pid " + c.Pid).Split('\n')[0];
+                // X answers later than the call returns: wait until the window is mapped, and
+                // below until it has the focus.
+                string window = Xdotool("search --sync --onlyvisible --pid " + c.Pid).Split('\n')[0];
                 var freezer = new Freezer(null);
                 Assert.Null(freezer.Freeze(Of(c), true));
                 Assert.Null(freezer.Sweep(Procs()));
-                Assert.Equal('T', c.State);
-                Xdotool("windowfocus " + window);
+                Assert.True(Wait(() => c.State == 'T'));
+                Xdotool("windowfocus --sync " + window);
                 Assert.Equal(new[] { c.Name }, freezer.Sweep(Procs()));
                 Assert.True(Wait(() => c.State != 'T'));
             }
