@@ -63,7 +63,7 @@ namespace CpuGuard {
         public int FrozenApps { get { return CountApps(true); } }
 
         int CountApps(bool frozen) {
-            return slowed.Values.Where(s => !s.Failed && s.Frozen == frozen).Select(s => s.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+            return slowed.Values.Where(s => !s.Failed && s.Frozen == frozen && (!frozen || freezer.IsFrozen(s.Name))).Select(s => s.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         }
 
         public bool IsSlowed(string name) {
@@ -230,9 +230,9 @@ namespace CpuGuard {
                 if (!same || used || rule != null || playing) {
                     if (drop == null) drop = new List<int>();
                     drop.Add(kv.Key);
-                    // Nothing is restored for a gone process, a failed entry or an efficiency
-                    // rule, but the entry is still dropped.
-                    if (same && !bs.Failed && (rule == null || rule.Kind != RuleKind.Efficiency)) {
+                    // Nothing is restored for a gone process, a failed entry or a slowed app with an
+                    // efficiency rule, but the entry is still dropped. A frozen app is thawed.
+                    if (same && !bs.Failed && (bs.Frozen || rule == null || rule.Kind != RuleKind.Efficiency)) {
                         bool restored;
                         if (bs.Frozen) restored = freezer.ThawAuto(kv.Key);
                         else { ProcessControl.Unslow(kv.Key, bs.Priority); restored = true; }

@@ -1197,7 +1197,7 @@ namespace CpuGuard
             if (r == null)
                 return;
             rules.Remove(name, sampler.Fresh());
-            AddLog("Rule removed: " + name + (r.Kind == RuleKind.Block ? " (it can start again)" : " (back to normal)"));
+            AddLog("Rule removed: " + r.Name + (r.Kind == RuleKind.Block ? " (it can start again)" : " (back to normal)"));
             SaveSettings();
             RebuildRulesList();
             RefreshSoon();

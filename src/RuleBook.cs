@@ -78,8 +78,26 @@ namespace CpuGuard
             if (Rules.TryGetValue(name, out old))
                 Undo(old, procs);
             var rule = new Rule(name, kind, percent);
+            var wider = new Dictionary<int, Rule>();
+            foreach (ProcInfo p in procs)
+            {
+                Rule w = RuleOf(p);
+                if (w != null && w != old && w.Has(p))
+                    wider[p.Pid] = w;
+            }
             Rules[name] = rule;
             var result = new Outcome();
+            foreach (ProcInfo p in procs)
+            {
+                Rule w;
+                // A process the new rule takes over loses the wider rule's change, and that rule
+                // forgets it, so it applies again if the new rule goes.
+                if (wider.TryGetValue(p.Pid, out w) && RuleOf(p) == rule)
+                {
+                    Undo(w, new List<ProcInfo> { p });
+                    w.Handled.Remove(p.Pid);
+                }
+            }
             foreach (ProcInfo p in procs)
             {
                 // Exempt changes nothing now. A process that a more exact rule covers is left to

@@ -65,12 +65,14 @@ typedef struct
     int pids[];
 } Snapshot;
 
-/* Job objects have no counterpart here: their CPU cap is kept and reported as set. */
-static struct
+/* Job objects have no counterpart here: their CPU cap is kept and reported as set. The table
+ * grows as Windows' handles do: CPU Guard keeps a job for each pid it limited. */
+static struct job
 {
     int used;
     uint32_t flags, rate;
-} jobs[1024];
+} *jobs;
+static int njobs;
 
 static int fail(int code)
 {
@@ -97,7 +99,17 @@ static int to_utf16(const char *s, WCHAR *out, int n)
     while (*p && k < n - 1)
     {
         unsigned c = *p++;
-        if (c >= 0xe0 && p[0] && p[1])
+        /* Beyond the first 65536 code points: a surrogate pair, cut whole. */
+        if (c >= 0xf0 && p[0] && p[1] && p[2])
+        {
+            if (k >= n - 2)
+                break;
+            c = (((c & 0x07) << 18) | ((p[0] & 0x3f) << 12) | ((p[1] & 0x3f) << 6) | (p[2] & 0x3f)) - 0x10000;
+            p += 3;
+            out[k++] = (WCHAR)(0xd800 | (c >> 10));
+            c = 0xdc00 | (c & 0x3ff);
+        }
+        else if (c >= 0xe0 && p[0] && p[1])
         {
             c = ((c & 0x0f) << 12) | ((p[0] & 0x3f) << 6) | (p[1] & 0x3f);
             p += 2;
@@ -143,6 +155,9 @@ static int exe_path(int pid, char *out, size_t n)
     if (len < 0)
         return fail(win_error());
     out[len] = 0;
+    /* Linux marks a replaced or deleted file; Windows keeps the name it was started from. */
+    if (len > 10 && strcmp(out + len - 10, " (deleted)") == 0)
+        out[len - 10] = 0;
     return 1;
 }
 
@@ -227,7 +242,7 @@ void *OpenProcess(uint32_t rights, int inherit, int pid)
 
 int CloseHandle(void *h)
 {
-    if (IS_JOB(h) && INDEX(h) < 1024)
+    if (IS_JOB(h) && INDEX(h) < njobs)
         jobs[INDEX(h)].used = 0;
     else if (!IS_PROC(h) && h && h != (void *)-1)
         free(h);
@@ -395,20 +410,28 @@ int SetProcessInformation(void *h, int infoClass, void *info, uint32_t size)
 
 void *CreateJobObjectW(void *attributes, const WCHAR *name)
 {
-    for (int i = 1; i < 1024; i++)
-        if (!jobs[i].used)
-        {
-            jobs[i].used = 1;
-            jobs[i].flags = jobs[i].rate = 0;
-            return (void *)(((intptr_t)i << 2) | 2);
-        }
-    return (void *)(intptr_t)fail(ERROR_NOT_ENOUGH_MEMORY);
+    int i = 1;
+    while (i < njobs && jobs[i].used)
+        i++;
+    if (i >= njobs)
+    {
+        int n = njobs ? njobs * 2 : 1024;
+        struct job *more = realloc(jobs, n * sizeof *jobs);
+        if (!more)
+            return (void *)(intptr_t)fail(ERROR_NOT_ENOUGH_MEMORY);
+        memset(more + njobs, 0, (n - njobs) * sizeof *jobs);
+        jobs = more;
+        njobs = n;
+    }
+    jobs[i].used = 1;
+    jobs[i].flags = jobs[i].rate = 0;
+    return (void *)(((intptr_t)i << 2) | 2);
 }
 
 static int job_slot(void *h)
 {
     int i = INDEX(h);
-    return IS_JOB(h) && i > 0 && i < 1024 && jobs[i].used ? i : 0;
+    return IS_JOB(h) && i > 0 && i < njobs && jobs[i].used ? i : 0;
 }
 
 int SetInformationJobObject(void *job, int infoClass, uint32_t *info, uint32_t size)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -34,6 +35,19 @@ namespace CpuGuard.Tests
                 Assert.True(p.Cpu > 10, "cpu " + p.Cpu);
                 Assert.True(sampler.TotalCpu >= p.Cpu - 1, "total " + sampler.TotalCpu);
                 Assert.True(p.PrivateBytes > 0);
+            }
+        }
+
+        [Fact]
+        public void SampleNamesADeletedOrWideExecutableAsStarted()
+        {
+            using (var gone = new Child("sleep", "pt-gone", "600"))
+            using (var wide = new Child("sleep", "pt-\U0001F600", "600"))
+            {
+                File.Delete(File.ReadAllText("/proc/" + gone.Pid + "/cmdline").Split('\0')[0]);
+                var procs = new Sampler().Fresh();
+                Assert.Equal(gone.Name, Find(procs, gone).Name);
+                Assert.Equal(wide.Name, Find(procs, wide).Name);
             }
         }
 
@@ -103,6 +117,38 @@ namespace CpuGuard.Tests
                 boost.Update(now, 95, rules);
                 Assert.False(boost.IsSlowed(c.Name));
                 Assert.Equal(0, c.Nice);
+            }
+        }
+
+        [Fact]
+        public void FocusBoostFreezeEndsWithAnUnfreezeOrARule()
+        {
+            using (var c = new Child("xterm", "pt-frozen"))
+            {
+                RuleTests.Xdotool("search --sync --onlyvisible --pid " + c.Pid);
+                var freezer = new Freezer(null);
+                var rules = new RuleBook();
+                var boost = new FocusBoost(freezer) { Mode = BoostMode.Freeze, StartAfterMs = 0, StopAfterMs = 0 };
+                boost.TestFilter = delegate(string name) { return name == c.Name; };
+                boost.TestForeground = delegate(List<ProcInfo> procs) { return null; };
+                var now = new Sampler().Fresh();
+                Find(now, c).Cpu = 50;
+
+                boost.Update(now, 95, rules);
+                Assert.True(RuleTests.Wait(() => c.State == 'T'));
+                Assert.Equal(1, boost.FrozenApps);
+                // The user unfreezes it.
+                freezer.ThawApp(c.Name, now);
+                Assert.True(RuleTests.Wait(() => c.State != 'T'));
+                Assert.Equal(0, boost.FrozenApps);
+
+                // Frozen again, then a wildcard rule covers it.
+                boost.Update(now, 20, rules);
+                boost.Update(now, 95, rules);
+                Assert.True(RuleTests.Wait(() => c.State == 'T'));
+                rules.Set("pt-fro*", RuleKind.Efficiency, 0, now);
+                boost.Update(now, 95, rules);
+                Assert.True(RuleTests.Wait(() => c.State != 'T'));
             }
         }
 

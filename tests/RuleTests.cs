@@ -18,7 +18,7 @@ namespace CpuGuard.Tests
             return Procs().First(p => p.Pid == c.Pid);
         }
 
-        static bool Wait(System.Func<bool> done)
+        internal static bool Wait(System.Func<bool> done)
         {
             for (int i = 0; i < 60 && !done(); i++)
                 Thread.Sleep(50);
@@ -106,6 +106,47 @@ namespace CpuGuard.Tests
         }
 
         [Fact]
+        public void AnAppsOwnRuleTakesItFromAWiderRuleAndGivesItBack()
+        {
+            using (var c = new Child("sleep", "rt-wide", "600"))
+            {
+                var book = new RuleBook();
+                book.Set("rt-wi*", RuleKind.Efficiency, 0, Procs());
+                Assert.True(c.Nice > 0);
+                book.Set(c.Name, RuleKind.Exempt, 0, Procs());
+                Assert.Equal(0, c.Nice);
+                // Without a rule of its own, the wider rule applies again.
+                book.Remove(c.Name, Procs());
+                book.Enforce(Procs());
+                Assert.True(c.Nice > 0);
+            }
+        }
+
+        [Fact]
+        public void EnforceLimitsPastAThousandProcesses()
+        {
+            // Each limited pid keeps a job of its own.
+            string dir = Path.Combine(Path.GetTempPath(), "rules-" + System.Guid.NewGuid());
+            string copy = Path.Combine(dir, "rt-many");
+            Directory.CreateDirectory(dir);
+            System.Diagnostics.Process.Start("cp", "/bin/sleep " + copy).WaitForExit();
+            var book = new RuleBook();
+            book.Set("rt-many", RuleKind.Limit, 50, new List<ProcInfo>());
+            for (int round = 0; round < 11; round++)
+            {
+                var sh = System.Diagnostics.Process.Start("/bin/sh", "-c \"for i in $(seq 100); do " + copy + " 60 & done; wait\"");
+                Assert.True(Wait(() => Procs().Count(p => p.Name == "rt-many") == 100));
+                book.Enforce(Procs());
+                foreach (var p in Procs().Where(p => p.Name == "rt-many"))
+                    ProcessControl.Kill(p.Pid);
+                Assert.True(sh.WaitForExit(3000));
+            }
+            Assert.Null(book.Find("rt-many").LastError);
+            Assert.Equal(1100, book.Find("rt-many").Done);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void ThawAutoLeavesAManualFreezeThenThawAppThawsIt()
         {
             using (var c = new Child("yes", "rt-freeze"))
@@ -123,7 +164,7 @@ namespace CpuGuard.Tests
             }
         }
 
-        static string Xdotool(string args)
+        internal static string Xdotool(string args)
         {
             var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true });
             string output = p.StandardOutput.ReadToEnd();

@@ -138,6 +138,20 @@ namespace CpuGuard.Tests
             }
         }
 
+        [Fact]
+        public void RemovingAnAppsWiderRuleLogsThatRule()
+        {
+            using (var c = new Child("yes", "wt-wide"))
+            using (var form = Main("focus-boost off\nefficiency wt-wi*\n"))
+            {
+                ShowListing(form, c);
+                var remove = LicenceTests.Field<Button>(form, "btnClear");
+                Pump(delegate { form.TestSelect(c.Name); return remove.Enabled; });
+                remove.PerformClick();
+                Assert.EndsWith("Rule removed: wt-wi* (back to normal)", LicenceTests.Field<ListBox>(form, "logBox").Items[0].ToString());
+            }
+        }
+
         static RuleDialog Open(string name)
         {
             var dialog = new RuleDialog(1f, name, RuleKind.Block, 30, true);
