@@ -87,6 +87,8 @@ namespace CpuGuard {
         public void Update(List<ProcInfo> procs, double totalCpu, RuleBook rules) {
             if (!Enabled) {
                 if (Active) Stop(procs, rules, "Focus boost turned off");
+                // Switched on again, the busy wait starts from zero.
+                highSince = lowSince = -1;
                 return;
             }
 

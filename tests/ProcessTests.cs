@@ -121,6 +121,21 @@ namespace CpuGuard.Tests
         }
 
         [Fact]
+        public void FocusBoostSwitchedBackOnWaitsForTheBusySpellAgain()
+        {
+            var boost = new FocusBoost(new Freezer(null)) { StartAfterMs = 300 };
+            var none = new List<ProcInfo>();
+            boost.TestForeground = delegate(List<ProcInfo> procs) { return null; };
+            boost.Update(none, 95, new RuleBook());
+            boost.Enabled = false;
+            boost.Update(none, 95, new RuleBook());
+            Thread.Sleep(400);
+            boost.Enabled = true;
+            boost.Update(none, 95, new RuleBook());
+            Assert.False(boost.Active);
+        }
+
+        [Fact]
         public void FocusBoostFreezeEndsWithAnUnfreezeOrARule()
         {
             using (var c = new Child("xterm", "pt-frozen"))
