@@ -89,20 +89,19 @@ namespace CpuGuard
             var result = new Outcome();
             foreach (ProcInfo p in procs)
             {
+                // A process that a more exact rule covers is left to that rule.
+                if (RuleOf(p) != rule)
+                    continue;
                 Rule w;
                 // A process the new rule takes over loses the wider rule's change, and that rule
                 // forgets it, so it applies again if the new rule goes.
-                if (wider.TryGetValue(p.Pid, out w) && RuleOf(p) == rule)
+                if (wider.TryGetValue(p.Pid, out w))
                 {
                     Undo(w, new List<ProcInfo> { p });
                     w.Handled.Remove(p.Pid);
                 }
-            }
-            foreach (ProcInfo p in procs)
-            {
-                // Exempt changes nothing now. A process that a more exact rule covers is left to
-                // that rule.
-                if (kind == RuleKind.Exempt || RuleOf(p) != rule)
+                // Exempt changes nothing now.
+                if (kind == RuleKind.Exempt)
                     continue;
                 string e = Apply(rule, p);
                 if (e == null)
