@@ -51,7 +51,7 @@ namespace CpuGuard
         string lastLogText;
         int lastLogRepeat;
         string trayText = RunName;
-        nint foregroundHook = IntPtr.Zero;
+        IntPtr foregroundHook = IntPtr.Zero;
 
         HeaderView header;
         Panel boostBar;
@@ -650,7 +650,7 @@ namespace CpuGuard
         /// up in the last sample and takes a fresh sample only when that fails. Apps that are
         /// neither frozen nor touched by focus boost are only noted.
         /// </summary>
-        void OnForegroundChanged(nint hook, uint eventType, nint hwnd, int idObject, int idChild, uint thread, uint time)
+        void OnForegroundChanged(IntPtr hook, uint eventType, IntPtr hwnd, int idObject, int idChild, uint thread, uint time)
         {
             // The empty catch keeps any exception from escaping into the native callback.
             try
