@@ -322,8 +322,8 @@ namespace CpuGuard
         void BuildAppsPage()
         {
             icons = new ImageList { ColorDepth = ColorDepth.Depth32Bit, ImageSize = new Size(S(16), S(16)) };
-            var q = new Bitmap(S(16), S(16));
-            using (var g = Graphics.FromImage(q))
+            var placeholder = new Bitmap(S(16), S(16));
+            using (var g = Graphics.FromImage(placeholder))
             {
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 using (var path = AppIcons.Round(new RectangleF(S(2), S(2), S(12), S(12)), S(3)))
@@ -331,7 +331,7 @@ namespace CpuGuard
                     g.FillPath(brush, path);
             }
             // The grey rounded square is the first image, index 0.
-            icons.Images.Add(q);
+            icons.Images.Add(placeholder);
 
             appList = new SmoothList
             {
@@ -1030,16 +1030,16 @@ namespace CpuGuard
             }
             else
             {
-                int names = boost.SlowedApps;
-                int stopped = boost.FrozenApps;
-                if (names == 0 && stopped == 0)
+                int slowed = boost.SlowedApps;
+                int frozen = boost.FrozenApps;
+                if (slowed == 0 && frozen == 0)
                     status = "Active · nothing busy to slow down";
-                else if (stopped == 0)
-                    status = "Active · " + RuleBook.Plural(names, "app", "apps") + " slowed";
-                else if (names == 0)
-                    status = "Active · " + RuleBook.Plural(stopped, "app", "apps") + " frozen";
+                else if (frozen == 0)
+                    status = "Active · " + RuleBook.Plural(slowed, "app", "apps") + " slowed";
+                else if (slowed == 0)
+                    status = "Active · " + RuleBook.Plural(frozen, "app", "apps") + " frozen";
                 else
-                    status = "Active · " + names + " slowed, " + stopped + " frozen";
+                    status = "Active · " + slowed + " slowed, " + frozen + " frozen";
                 tip = "Focus boost is on" + (boost.Foreground == null ? "" : " so " + TitleOf(boost.Foreground) + " gets the CPU") + ".\nApps get full speed back when the CPU calms down, or the moment you switch to them.";
                 fore = Theme.Accent;
                 back = Theme.AccentSoft;
