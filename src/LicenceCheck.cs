@@ -118,12 +118,10 @@ namespace CpuGuard
             return a.TryGetValue(name, out v) ? v : "";
         }
 
-        // Dates travel as UTC tick counts, as SavedLicence keeps them; a bad one is MinValue.
+        // Dates travel as UTC tick counts, read as SavedLicence reads them; a bad one is MinValue.
         static DateTime Ticks(Dictionary<string, string> a, string name)
         {
-            long t;
-            if (!long.TryParse(Value(a, name), out t) || t < 0 || t > DateTime.MaxValue.Ticks) return DateTime.MinValue;
-            return new DateTime(t, DateTimeKind.Utc);
+            return SavedLicence.Ticks(Value(a, name));
         }
     }
 }

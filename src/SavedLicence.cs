@@ -130,7 +130,7 @@ namespace CpuGuard
 
         static string OneLine(string s) { return (s ?? "").Replace('\r', ' ').Replace('\n', ' '); }
 
-        static DateTime Ticks(string v)
+        internal static DateTime Ticks(string v)
         {
             long t;
             // Missing, non-numeric or out-of-range values become DateTime.MinValue. For
